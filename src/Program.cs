@@ -123,6 +123,8 @@ namespace ConsoleApplication1
 
                 if (Visa.Read(instr, tmpByte, 2, out BytesRet) < 0)
                 {                
+                    status = Visa.Close(instr);
+                    status = Visa.Close(defaultRM);
                     return;
                 }
                 // Definite-length block header: '#', one digit n, then n digits of byte count. For
@@ -132,17 +134,23 @@ namespace ConsoleApplication1
                 // '#0' gives no length, which this reader does not handle, so it stops.
                 if (blkSizeLen == 0)
                 {
+                    status = Visa.Close(instr);
+                    status = Visa.Close(defaultRM);
                     return;
                 }
                 tmpByte = new byte[blkSizeLen]; 
                 if (Visa.Read(instr, tmpByte, blkSizeLen, out BytesRet) < 0)
                 {                
+                    status = Visa.Close(instr);
+                    status = Visa.Close(defaultRM);
                     return;
                 }
                 UInt32 chDataLength = Convert.ToUInt32(System.Text.Encoding.ASCII.GetString(tmpByte, 0, (int)blkSizeLen));
 
                 if (chDataLength == 0)
                 {
+                    status = Visa.Close(instr);
+                    status = Visa.Close(defaultRM);
                     return;
                 }
 
@@ -151,6 +159,8 @@ namespace ConsoleApplication1
                 tmpByte = new byte[chDataLength + 1];
                 if (Visa.Read(instr, tmpByte, chDataLength + 1, out BytesRet) < 0)
                 {                
+                    status = Visa.Close(instr);
+                    status = Visa.Close(defaultRM);
                     return;
                 }
                 // Assumes the block holds exactly the point count set by SWEEp:POINts.
